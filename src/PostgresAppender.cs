@@ -26,8 +26,10 @@ namespace Obravel.ErrorDashboard.Common
 
                 string erCode, opCode;
                 string message = TryParseMessage(loggingEvent, out erCode, out opCode);
+                short.TryParse(erCode, out short errorCode);
+                short.TryParse(opCode, out short operationCode);
 
-                ErrorsDashboardService.Create(connection, message, erCode, opCode, CustomDate.SecondsSinceReferenceDate(loggingEvent.TimeStamp), "");
+                ErrorsDashboardService.Create(connection, message, errorCode, operationCode, CustomDate.SecondsSinceReferenceDate(loggingEvent.TimeStamp), "");
                 connection.Close();
             }
         }
