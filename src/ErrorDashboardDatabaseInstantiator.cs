@@ -42,9 +42,6 @@ namespace Obravel.ErrorDashboard.Common
                 {
                     // close connection to database
                     connection.Close();
-                    // When the database already exists, Init returns here and never checks the
-                    // table or index.
-                    return;
                 }
             }
 

@@ -59,6 +59,16 @@ namespace Obravel.ErrorDashboard.Common.Tests
             ErrorDashboardDatabaseInstantiator.Init(new NpgsqlConnection(fixture.ServerConnectionString), fixture.DbName);
 
             Assert.Equal("kept", Assert.Single(AllRows()).Message);
+
+            // The database is there but its table is not, as after a run stopped midway.
+            using (NpgsqlCommand drop = new NpgsqlCommand("DROP TABLE errorlogs;", connection))
+            {
+                drop.ExecuteNonQuery();
+            }
+
+            ErrorDashboardDatabaseInstantiator.Init(new NpgsqlConnection(fixture.ServerConnectionString), fixture.DbName);
+
+            Assert.Empty(AllRows());
         }
 
         [Fact]
