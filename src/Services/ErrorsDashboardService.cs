@@ -151,8 +151,7 @@ namespace Obravel.ErrorDashboard.Common.Services
                 status.Direction = System.Data.ParameterDirection.Input;
                 status.DbType = System.Data.DbType.Int16;
                 status.ParameterName = ":status";
-                // Every new row starts as ErrorStatus.Unresolved (1).
-                status.Value = (byte)1;
+                status.Value = (byte)ErrorStatus.Unresolved;
                 command.Parameters.Add(status);
 
 
