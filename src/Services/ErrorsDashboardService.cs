@@ -117,12 +117,12 @@ namespace Obravel.ErrorDashboard.Common.Services
                 idp.Value = Guid.NewGuid();
                 command.Parameters.Add(idp);
 
-                NpgsqlParameter mgs = command.CreateParameter();
-                mgs.Direction = System.Data.ParameterDirection.Input;
-                mgs.DbType = System.Data.DbType.String;
-                mgs.ParameterName = ":message";
-                mgs.Value = message;
-                command.Parameters.Add(mgs);
+                NpgsqlParameter msg = command.CreateParameter();
+                msg.Direction = System.Data.ParameterDirection.Input;
+                msg.DbType = System.Data.DbType.String;
+                msg.ParameterName = ":message";
+                msg.Value = message;
+                command.Parameters.Add(msg);
 
 
                 NpgsqlParameter erc = command.CreateParameter();
